@@ -62,20 +62,20 @@ namespace AppLauncher
                 return;
             }
 
-            if (!options.TryGetValue(Parameter.Target, out string targePath))
+            if (!options.TryGetValue(Parameter.Target, out string targetPath))
             {
                 ShowHowToUse();
                 return;
             }
 
             // 既に実行されていれば後続の動作不要（OK）
-            if (IsProcessRunning(targePath))
+            if (IsProcessRunning(targetPath))
             {
                 return;
             }
 
             // 多重起動防止
-            using (var mutex = TryAcquireTargetMutex(targePath))
+            using (var mutex = TryAcquireTargetMutex(targetPath))
             {
                 // 実行待ちなら後続の動作不要（OK）
                 if (mutex == null)
@@ -93,7 +93,7 @@ namespace AppLauncher
                     }
 
                     // 起動
-                    LaunchAsAdministrator(targePath);
+                    LaunchAsAdministrator(targetPath);
                 }
                 finally
                 {
@@ -216,12 +216,12 @@ namespace AppLauncher
             return true;
         }
 
-        private static void LaunchAsAdministrator(string targePath)
+        private static void LaunchAsAdministrator(string targetPath)
         {
-            if (!File.Exists(targePath))
+            if (!File.Exists(targetPath))
             {
                 var res = MessageBox.Show(
-                    $"実行ファイル '{targePath}' は見つかりません。",
+                    $"実行ファイル '{targetPath}' は見つかりません。",
                     asmName,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -234,7 +234,7 @@ namespace AppLauncher
                 // ProcessStartInfo を使用して runas を指定
                 var startInfo = new ProcessStartInfo
                 {
-                    FileName = targePath,
+                    FileName = targetPath,
                     UseShellExecute = true,
                     Verb = ShellVerb.RunAs
                 };
