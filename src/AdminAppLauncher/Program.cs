@@ -139,7 +139,7 @@ namespace AppLauncher
                 "  {0} ... 停止が必要なソフトのファイルパス。",
                 "ファイルパス2");
 
-            var res = MessageBox.Show(
+            _ = MessageBox.Show(
                 sb.ToString(),
                 asmName,
                 MessageBoxButtons.OK,
@@ -220,7 +220,7 @@ namespace AppLauncher
         {
             if (!File.Exists(targetPath))
             {
-                var res = MessageBox.Show(
+                _ = MessageBox.Show(
                     $"実行ファイル '{targetPath}' は見つかりません。",
                     asmName,
                     MessageBoxButtons.OK,
